@@ -145,7 +145,7 @@ namespace Agilent.Analytical.FirmwareUpdate
         {
 
             //Progress change.
-            if (type == Utilities.UtilMessageType.Progress)
+            if (type == Utilities.UtilMessageType.MTD_Downloaded)
             {
                 // Progress text is parsed with the current culture and mapped into the active
                 // band. In the resource band 25..50, "40" gives 25 + 25 × 0.4 = 35.

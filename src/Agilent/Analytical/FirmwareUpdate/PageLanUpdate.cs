@@ -4,10 +4,6 @@ using System.Drawing;
 using System.Windows.Forms;
 using System.Net.NetworkInformation;
 
-using Agilent.Analytical.FirmwareBase;
-using Agilent.Analytical.FirmwareRelease;
-
-using Agilent.Analytical.FirmwareReleaseTE;
 using Agilent.Analytical.FirmwareReleaseMTD;
 using Agilent.Analytical.FirmwareUpdate;
 using System.Net;
