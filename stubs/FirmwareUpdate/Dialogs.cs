@@ -21,15 +21,15 @@ namespace Agilent.Analytical.FirmwareUpdate
             this.tbxText.ScrollBars = ScrollBars.Vertical;
             this.tbxText.Size = new Size(456, 270);
             this.Controls.Add(this.tbxText);
-            this.Controls.Add(NewButton(accept, 312));
-            this.Controls.Add(NewButton(decline, 393));
+            this.AcceptButton = NewButton(accept, 312);
+            this.CancelButton = NewButton(decline, 393);
             this.ClientSize = new Size(480, 325);
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
             this.MaximizeBox = this.MinimizeBox = false;
             this.Text = title;
         }
 
-        private static Button NewButton(DialogResult result, int x)
+        private Button NewButton(DialogResult result, int x)
         {
             Button button = new Button();
             button.DialogResult = result;
@@ -37,6 +37,7 @@ namespace Agilent.Analytical.FirmwareUpdate
             button.Name = "btn" + result;
             button.Size = new Size(75, 23);
             button.Text = result.ToString();
+            this.Controls.Add(button);
             return button;
         }
     }

@@ -48,13 +48,13 @@ namespace Agilent.Analytical.FirmwareUpdate
 
             this.lblStatus.Location = new Point(12, 45);
             this.lblStatus.Name = "lblStatus";
-            this.lblStatus.Size = new Size(676, 30);
+            this.lblStatus.Size = new Size(676, 45);
 
             this.flwComponents.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             this.flwComponents.AutoScroll = true;
-            this.flwComponents.Location = new Point(12, 80);
+            this.flwComponents.Location = new Point(12, 95);
             this.flwComponents.Name = "flwComponents";
-            this.flwComponents.Size = new Size(676, 388);
+            this.flwComponents.Size = new Size(676, 373);
 
             this.Controls.Add(this.tbxAddress);
             this.Controls.Add(this.btnInstrumentConnect);

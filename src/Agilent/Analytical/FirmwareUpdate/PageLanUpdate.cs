@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Configuration;
 using System.Drawing;
 using System.Windows.Forms;
 using System.Net.NetworkInformation;
@@ -28,6 +29,12 @@ namespace Agilent.Analytical.FirmwareUpdate
 
             lblGeneralStatus.Text = RenbeVan.Properties.MtdResource.M_TdAddress;
             pictureBox1.Image = RenbeVan.Properties.MtdResource.Settingreq_MTD_update;
+            // The TD's address comes from the TdAddress setting when it is set.
+            string tdAddress = ConfigurationManager.AppSettings["TdAddress"];
+            if (!string.IsNullOrEmpty(tdAddress))
+            {
+                tbxIP.Text = tdAddress;
+            }
 
             try
             {
