@@ -1,14 +1,17 @@
 // Stand-in for the module (MTD), which these machines lack: it plays the module's TCP console on
-// port 9101 and its UDP probe on port 55055, written from what the panel sends and expects.
+// port 9101 and its UDP probe on port 55055, or its serial side, written from what the panel sends
+// and expects.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Threading;
 
 namespace MtdDevice
 {
     /// <summary>
-    /// MtdDevice.exe [name=value ...]: address (127.0.0.1), model (the GC's name that the probe
+    /// MtdDevice.exe [serial] [name=value ...]: serial plays the serial side on standard input and
+    /// output instead of the console and probe. Settings: address (127.0.0.1), model (the GC's name that the probe
     /// reports, 78XX GC), type (G4370A; one without 4370 plays a GC without the module), and the
     /// versions logic, ui, resource and fpga.
     /// </summary>
@@ -27,7 +30,8 @@ namespace MtdDevice
 
         static void Main(string[] args)
         {
-            foreach (string arg in args)
+            bool serial = args.Length > 0 && args[0] == "serial";
+            foreach (string arg in args.Skip(serial ? 1 : 0))
             {
                 string[] pair = arg.Split(new[] { '=' }, 2);
                 if (pair.Length != 2 || !settings.ContainsKey(pair[0]))
@@ -36,6 +40,11 @@ namespace MtdDevice
                     Environment.Exit(2);
                 }
                 settings[pair[0]] = pair[1];
+            }
+            if (serial)
+            {
+                SerialSide.Serve();
+                return;
             }
             IPAddress address = IPAddress.Parse(Setting("address"));
             new Thread(() => Probe.Serve(address)) { IsBackground = true }.Start();
