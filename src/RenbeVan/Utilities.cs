@@ -623,6 +623,9 @@ namespace RenbeVan
                 }
                 try
                 {
+                    Console.Write("Address: ");
+                    tcpConn = new TCPConnection(Console.ReadLine(), 9101);
+                    tcpConn.Connect();
                     byte[] buf = new Byte[1024 * 10];
                     int length = tcpConn.TcpDataReceive(buf);
                     string response = System.Text.Encoding.ASCII.GetString(buf, 0, length);
