@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Threading;
 using System.Windows.Forms;
 using Agilent.Analytical.FirmwareUpdate;
@@ -109,7 +108,15 @@ namespace Tests
             FirmwareUpdateControlMTD.SetCulture("en");
             List<int> progress = new List<int>();
             List<string> statuses = new List<string>();
-            Package package = new Package { UITag = "U1", UIBin = new byte[4], LogicTag = "L2", LogicBin = new byte[] { 1, 2, 3, 4 }, HardwareTag = "F1", HardwareBin = new byte[4] };
+            Package package = new Package
+            {
+                UITag = "U1",
+                UIBin = new byte[4],
+                LogicTag = "L2",
+                LogicBin = new byte[] { 1, 2, 3, 4 },
+                HardwareTag = "F1",
+                HardwareBin = new byte[4],
+            };
             using (ModulePeer peer = new ModulePeer(ModulePeer.Flash("L2")))
             {
                 Assert.True(Update(peer, package, false, progress, statuses));
@@ -119,7 +126,7 @@ namespace Tests
             Assert.Contains("Prepare to update Logic…\n\n: Start", statuses);
             Assert.Equal("Successfully updated!", statuses.Last());
         }
-    
+
         [Fact]
         public void UpdateSkipsMatchingPartsUnlessForcedAndReportsTheFailure()
         {

@@ -122,7 +122,7 @@ namespace MtdDevice
             }
         }
 
-        static string ReadLine(Stream stream)
+        internal static string ReadLine(Stream stream)
         {
             StringBuilder line = new StringBuilder();
             int b;

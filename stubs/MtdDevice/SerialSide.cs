@@ -17,7 +17,7 @@ namespace MtdDevice
             int records = 0, bytes = 0;
             bool checksumError = false;
             string line;
-            while ((line = ReadLine(input)) != null)
+            while ((line = ModuleConsole.ReadLine(input)) != null)
             {
                 string answer = null;
                 if (line == "dvcVer")
@@ -92,24 +92,6 @@ namespace MtdDevice
             // Address bytes of S0 to S9.
             int addressBytes = "2234023432"[type] - '0';
             return (sum & 0xFF) == 0xFF ? count - addressBytes - 1 : -1;
-        }
-
-        static string ReadLine(Stream stream)
-        {
-            StringBuilder line = new StringBuilder();
-            int b;
-            while ((b = stream.ReadByte()) != '\n')
-            {
-                if (b < 0)
-                {
-                    return null;
-                }
-                if (b != '\r')
-                {
-                    line.Append((char)b);
-                }
-            }
-            return line.ToString();
         }
     }
 }
