@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Windows.Forms;
 using Agilent.Analytical.FirmwareUpdate;
 using FwComWriter;
@@ -119,6 +122,7 @@ namespace Tests
         [InlineData("00XXflash_Reset", "XX00flash_Rest\n", "Unknown!")]
         [InlineData("00XXflash_Init", "XX00flash_Init 1 103 104\n", ": Flash program failed|: Receive length error|: Checksum error")]
         [InlineData("00XXflash_Reset", null, "No response from MSS unit!")]
+        [InlineData("00XXflash_Reset", " ,\n", "Unknown!")]
         public void ValidateResponseRefusesWrongAnswers(string command, string answer, string expected)
         {
             Dictionary<string, string> answers = Module();
@@ -136,6 +140,37 @@ namespace Tests
             }
             string[] lines = expected.Split('|');
             Assert.Equal(lines, traces.Skip(traces.Count - lines.Length));
+        }
+
+        [Serializable]
+        public class Foreign
+        {
+            internal static bool Built;
+
+            [OnDeserialized]
+            void OnBuilt(StreamingContext context)
+            {
+                Built = true;
+            }
+        }
+
+        [Fact]
+        public void ComPageLoadsPackagesAndBuildsNoOtherType()
+        {
+            string path = Path.GetTempFileName();
+            try
+            {
+                PanelTests.Write(path, new Package { LogicTag = "L2" });
+                Assert.Equal("L2", Page(null).LoadRelease(path).LogicTag);
+
+                PanelTests.Write(path, new Foreign());
+                Assert.Null(Page(null).LoadRelease(path));
+                Assert.False(Foreign.Built);
+            }
+            finally
+            {
+                File.Delete(path);
+            }
         }
     }
 }

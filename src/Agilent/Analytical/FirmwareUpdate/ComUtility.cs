@@ -206,8 +206,9 @@ namespace Agilent.Analytical.FirmwareUpdate
             string[] resparray = res.Split(sp, 6, StringSplitOptions.RemoveEmptyEntries);
 
 
-            // The unit echoes the command with its "00XX" prefix turned into "XX00".
-            if (!resparray[0].Equals("XX00" + p))
+            // The unit echoes the command with its "00XX" prefix turned into "XX00"; a reply of
+            // separators alone has no echo.
+            if (resparray.Length < 1 || !resparray[0].Equals("XX00" + p))
             {
                 EmitTraceEvent("Unknown!");
                 return false;

@@ -195,17 +195,21 @@ namespace Agilent.Analytical.FirmwareUpdate
 
 		private void btnUpdateX_Click(object sender, EventArgs e)
 		{
-			OpenFileDialog openFileDialog = new OpenFileDialog();
-			openFileDialog.Filter = "FirmwareFiles (" + base.AcceptableFileTypes + ")|*" + base.AcceptableFileTypes;
-			if (openFileDialog.ShowDialog() == DialogResult.OK)
+			using (OpenFileDialog openFileDialog = new OpenFileDialog())
 			{
-				EULAForm eULAForm = new EULAForm();
-				eULAForm.StartPosition = FormStartPosition.CenterParent;
-				// An update starts only after a file is picked and the licence form returns Yes;
-				// cancelling either dialog leaves the panel unchanged.
-				if (eULAForm.ShowDialog() == DialogResult.Yes && BeginUpdateX != null)
+				openFileDialog.Filter = "FirmwareFiles (" + base.AcceptableFileTypes + ")|*" + base.AcceptableFileTypes;
+				if (openFileDialog.ShowDialog() == DialogResult.OK)
 				{
-					BeginUpdateX(this, new FirmwareUpdateRequestEventArgs(openFileDialog.FileName));
+					using (EULAForm eULAForm = new EULAForm())
+					{
+						eULAForm.StartPosition = FormStartPosition.CenterParent;
+						// An update starts only after a file is picked and the licence form returns Yes;
+						// cancelling either dialog leaves the panel unchanged.
+						if (eULAForm.ShowDialog() == DialogResult.Yes && BeginUpdateX != null)
+						{
+							BeginUpdateX(this, new FirmwareUpdateRequestEventArgs(openFileDialog.FileName));
+						}
+					}
 				}
 			}
 		}

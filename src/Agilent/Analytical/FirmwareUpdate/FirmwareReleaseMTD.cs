@@ -44,8 +44,8 @@ namespace Agilent.Analytical.FirmwareUpdate
 
         public FirmwareReleaseMTD(string ipAddress, int portNumber)
         {
-            // Utilities raises a static event, so every instance hears messages from any Utilities
-            // call.
+            // Utilities raises a static event, so every connected instance hears messages from any
+            // Utilities call; Disconnect lets go of it, so the finalizer can run.
             Utilities.UtilMessageEvent += new Utilities.UtilMessageHandler(Utilities_UtilMessageEvent);
         }
 
@@ -78,6 +78,8 @@ namespace Agilent.Analytical.FirmwareUpdate
 
         public override bool Connect(string ipAddress, int portNum)
         {
+            Utilities.UtilMessageEvent -= new Utilities.UtilMessageHandler(Utilities_UtilMessageEvent);
+            Utilities.UtilMessageEvent += new Utilities.UtilMessageHandler(Utilities_UtilMessageEvent);
             try
             {
                 m_tcp = new TCPConnection(ipAddress, portNum);
@@ -120,6 +122,7 @@ namespace Agilent.Analytical.FirmwareUpdate
             {
                 m_tcp.TCPClose();
             }
+            Utilities.UtilMessageEvent -= new Utilities.UtilMessageHandler(Utilities_UtilMessageEvent);
 
             // Raised even when no socket was ever opened.
             OnDisconnected(new DisconnectedEventArgs(true));
@@ -189,7 +192,7 @@ namespace Agilent.Analytical.FirmwareUpdate
         }
 
         //Only allows types of the release assembly and plain data and collection types of the core library.
-        private sealed class ReleaseBinder : SerializationBinder
+        internal sealed class ReleaseBinder : SerializationBinder
         {
             public override Type BindToType(string assemblyName, string typeName)
             {

@@ -492,11 +492,13 @@ namespace Agilent.Analytical.FirmwareUpdate
                 {
 
                     this.FirmwareFile.ReleaseNotes = mtdReleaseFile.ReleaseNote;
-                    ReleaseNotesForm releaseNotes = new ReleaseNotesForm();
-                    releaseNotes.StartPosition = FormStartPosition.CenterParent;
-                    releaseNotes.ReleaseNotes = this.FirmwareFile.ReleaseNotes;
-                    // Only OK proceeds; closing the dialog any other way cancels.
-                    return releaseNotes.ShowDialog() == DialogResult.OK;
+                    using (ReleaseNotesForm releaseNotes = new ReleaseNotesForm())
+                    {
+                        releaseNotes.StartPosition = FormStartPosition.CenterParent;
+                        releaseNotes.ReleaseNotes = this.FirmwareFile.ReleaseNotes;
+                        // Only OK proceeds; closing the dialog any other way cancels.
+                        return releaseNotes.ShowDialog() == DialogResult.OK;
+                    }
                 }
                 else 
                 {

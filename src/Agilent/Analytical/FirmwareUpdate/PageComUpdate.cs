@@ -120,6 +120,9 @@ namespace Agilent.Analytical.FirmwareUpdate
             if (_mtd != null)
             {
                 _mtd.BeginUpdateX -= new FirmwareComponentItem.BeginUpdateEventHandler(BeginUpdate);
+                // Disposing the item also takes it off flwComponent.
+                _mtd.Dispose();
+                _mtd = null;
             }
 
             this.utilitytool.traceEvent -= new ComUtility.TraceEventHandler(Utility_traceEvent);
@@ -215,8 +218,6 @@ namespace Agilent.Analytical.FirmwareUpdate
                     FillDeviceInformation(versions);
 
                     SetGeneralLabel("Connected to device!");
-                    //enable update btn
-                    this.On_Connected(this, null);
 
                     string[] config = utilitytool.readConfig();
                     if (config != null && config.Length > 3)
@@ -233,8 +234,9 @@ namespace Agilent.Analytical.FirmwareUpdate
                     return false;
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                SetGeneralLabel("Connection error!: " + @ex.Message + "\n");
                 return false;
             }
         }
@@ -360,10 +362,12 @@ namespace Agilent.Analytical.FirmwareUpdate
             {
                 if (this.new_release.ReleaseNote != "")
                 {
-                    ReleaseNotesForm form = new ReleaseNotesForm();
-                    form.StartPosition = FormStartPosition.CenterParent;
-                    form.ReleaseNotes = this.new_release.ReleaseNote;
-                    return form.ShowDialog() == DialogResult.OK;
+                    using (ReleaseNotesForm form = new ReleaseNotesForm())
+                    {
+                        form.StartPosition = FormStartPosition.CenterParent;
+                        form.ReleaseNotes = this.new_release.ReleaseNote;
+                        return form.ShowDialog() == DialogResult.OK;
+                    }
                 }
                 else
                 {
@@ -382,6 +386,7 @@ namespace Agilent.Analytical.FirmwareUpdate
             FileInfo fileInfo = new FileInfo(filePath);
             FileStream fileStream = new FileStream(filePath, FileMode.Open);
             BinaryFormatter objStream = new BinaryFormatter();
+            objStream.Binder = new FirmwareReleaseMTD.ReleaseBinder();
             try
             {
                 object obj = objStream.Deserialize(fileStream);

@@ -105,9 +105,14 @@ namespace Agilent.Analytical.FirmwareUpdate
                 return;
             }
 
-            // To prohibit memory leak, remove function connections.
+            // To prohibit memory leak, remove function connections and dispose the item, which
+            // also takes it off flwComponent.
             if (_mtd != null)
+            {
                 _mtd.BeginUpdateX -= BeginUpdate;
+                _mtd.Dispose();
+                _mtd = null;
+            }
 
             // To prohibit memory leak, remove function connections.
             if (null != FirmwareFile)
@@ -282,13 +287,15 @@ namespace Agilent.Analytical.FirmwareUpdate
                     // declines.
                     FirmwareFile.ReleaseNotes = new_release.ReleaseNote;
 
-                    ReleaseNotesForm dlgReleaseNotes = new ReleaseNotesForm();
-                    dlgReleaseNotes.StartPosition = FormStartPosition.CenterParent;
-                    dlgReleaseNotes.ReleaseNotes = new_release.ReleaseNote;
+                    using (ReleaseNotesForm dlgReleaseNotes = new ReleaseNotesForm())
+                    {
+                        dlgReleaseNotes.StartPosition = FormStartPosition.CenterParent;
+                        dlgReleaseNotes.ReleaseNotes = new_release.ReleaseNote;
 
-                    // Only OK counts as acceptance. Cancel or closing the dialog returns false.
-                    if (dlgReleaseNotes.ShowDialog() == DialogResult.OK)
-                        userAccepted = true;
+                        // Only OK counts as acceptance. Cancel or closing the dialog returns false.
+                        if (dlgReleaseNotes.ShowDialog() == DialogResult.OK)
+                            userAccepted = true;
+                    }
                 }
                 else
                 {
