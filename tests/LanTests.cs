@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Agilent.Analytical.FirmwareUpdate;
@@ -184,6 +187,37 @@ namespace Tests
             {
                 Assert.True(Utilities.SetMTDType(new TCPConnection(ModulePeer.Address, peer.Port), Utilities.MTDType.typeM));
                 Assert.False(Utilities.SetMTDType(new TCPConnection(ModulePeer.Address, peer.Port), Utilities.MTDType.typeA));
+            }
+        }
+
+        [Fact]
+        public void TcpConnectionSendsTheSliceAndReadsOneLineAtATime()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Parse(ModulePeer.Address), 0);
+            listener.Start();
+            try
+            {
+                TCPConnection connection = new TCPConnection(ModulePeer.Address, ((IPEndPoint)listener.LocalEndpoint).Port);
+                connection.Connect();
+                connection.getSocket.ReceiveTimeout = 5000;
+                using (Socket peer = listener.AcceptSocket())
+                {
+                    connection.TCPDataBeginSend(connection, Encoding.ASCII.GetBytes("skipsent"), 4, 4,
+                        result => connection.getSocket.EndSend(result), null);
+                    byte[] sent = new byte[4];
+                    peer.ReceiveTimeout = 5000;
+                    Assert.Equal(4, peer.Receive(sent));
+                    Assert.Equal("sent", Encoding.ASCII.GetString(sent));
+
+                    peer.Send(Encoding.ASCII.GetBytes("one\r\ntwo\n"));
+                    Assert.Equal("one", connection.TCPReadline());
+                    Assert.Equal("two", connection.TCPReadline());
+                }
+                connection.TCPClose();
+            }
+            finally
+            {
+                listener.Stop();
             }
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 
 namespace RenbeVan
 {
@@ -110,7 +111,7 @@ namespace RenbeVan
             try
             {
                 IPEndPoint ipep = new IPEndPoint(ipaddress, port);
-                s.BeginSend(buf, 0, size, SocketFlags.None, callback, state);
+                s.BeginSend(buf, offset, size, SocketFlags.None, callback, state);
             }
             catch (Exception ie)
             {
@@ -160,13 +161,20 @@ namespace RenbeVan
         {
             try
             {
-                // The stream does not own the socket, so disposing the reader leaves it open.
-                // Bytes the reader buffered past the line are lost with it.
+                // Reads one byte at a time, so nothing past the line is taken from the socket. The
+                // line comes without its "\n" or "\r\n"; null means the peer closed first.
                 NetworkStream ns = new NetworkStream(s);
-                using (StreamReader r = new StreamReader(ns))
+                MemoryStream line = new MemoryStream();
+                int b;
+                while ((b = ns.ReadByte()) != -1 && b != '\n')
                 {
-                    return r.ReadLine();
+                    line.WriteByte((byte)b);
                 }
+                if (b == -1 && line.Length == 0)
+                {
+                    return null;
+                }
+                return Encoding.UTF8.GetString(line.ToArray()).TrimEnd('\r');
             }
             catch
             {

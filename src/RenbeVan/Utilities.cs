@@ -58,6 +58,8 @@ namespace RenbeVan
                 return true;
             }
 
+            // A flag left true by an earlier connection must not end the wait below early.
+            Helper.ConnectSign = false;
             try
             {
                 m_tcpconnection.BeginTCPConnect(new AsyncCallback(Utilities.ConnectCallback), m_tcpconnection);
@@ -178,7 +180,7 @@ namespace RenbeVan
         public static EumGCType RecognizeGCType(string ipAddress)
         {
             // A UDP "hello" probe on port 55055 with 2-second send and receive limits. Any failure
-            // gives UNKNOWN instead of an exception.
+            // gives UNKNOWN instead of an exception, and the socket is closed on every return.
             UDPConnection m_udpconnection = new UDPConnection(ipAddress, 55055);
             m_udpconnection.getUdpClient.Client.SendTimeout = 2000;
             m_udpconnection.getUdpClient.Client.ReceiveTimeout = 2000;
@@ -188,6 +190,7 @@ namespace RenbeVan
             }
             catch(Exception)
             {
+                m_udpconnection.getUdpClient.Close();
                 return EumGCType.UNKNOWN;
             }
             byte[] buf = new byte[1024];
@@ -215,6 +218,10 @@ namespace RenbeVan
             catch(Exception)
             {
                 return EumGCType.UNKNOWN;
+            }
+            finally
+            {
+                m_udpconnection.getUdpClient.Close();
             }
         }
 
@@ -414,7 +421,7 @@ namespace RenbeVan
             }
 
             int cnt = 0;
-            // Waits for up to 10 more lines for "<dType> + Done". The tenth line without it is
+            // Waits for up to 10 more lines for "<dType> + Done". A tenth line without it is
             // reported as a firmware error, not a timeout.
             while (!s.Contains(dType + " + Done") && cnt < 10)
             {
@@ -433,7 +440,7 @@ namespace RenbeVan
                     buf = m_tcpconnection.TCPDataReceiveUntilCharMeet(buf.Length, '\n');
                     s = ASC2String(buf, 0, 30);
                     cnt++;
-                    if (cnt >= 10)
+                    if (cnt >= 10 && !s.Contains(dType + " + Done"))
                     {
                         UtilMessage(MtdResource.U_FirmwareError, UtilMessageType.MTD_Message);
                         m_tcpconnection.TCPClose();
