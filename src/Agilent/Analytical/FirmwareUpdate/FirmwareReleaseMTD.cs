@@ -364,7 +364,7 @@ namespace Agilent.Analytical.FirmwareUpdate
                     status_prefix = Properties.MtdResource.P_start_UI;
                     // The download command depends on Mode. The first failure ends the run, so
                     // later parts are left unflashed.
-                    if (!Utilities.WriteToMTD(m_tcp, data, tag, m_mode == EumGCType.M5975T ? "dlInjB" : "dlInjF"))
+                    if (!Utilities.WriteToMTD(m_tcp, data, tag, m_mode == EumGCType.M5975T ? Utilities.DownloadType.MTDUI75T : Utilities.DownloadType.MTDUI7820))
                     {
                         ReportUpdateFailed();
                         return;
@@ -385,7 +385,7 @@ namespace Agilent.Analytical.FirmwareUpdate
                     ok = true;
 
                     status_prefix = Properties.MtdResource.P_start_Resource;
-                    if (!Utilities.WriteToMTD(m_tcp, data, tag, m_mode == EumGCType.M5975T ? "dlInjB" : "dlInjF"))
+                    if (!Utilities.WriteToMTD(m_tcp, data, tag, m_mode == EumGCType.M5975T ? Utilities.DownloadType.MTDRes75T : Utilities.DownloadType.MTDRes7820))
                     {
                         ReportUpdateFailed();
                         return;
@@ -406,7 +406,7 @@ namespace Agilent.Analytical.FirmwareUpdate
                     ok = true;
 
                     status_prefix = Properties.MtdResource.P_start_Logic;
-                    if (!Utilities.WriteToMTD(m_tcp, data, tag, m_mode == EumGCType.M5975T ? "dlInjB" : "dlInjF"))
+                    if (!Utilities.WriteToMTD(m_tcp, data, tag, m_mode == EumGCType.M5975T ? Utilities.DownloadType.MTDLogic75T : Utilities.DownloadType.MTDLogic7820))
                     {
                         ReportUpdateFailed();
                         return;
@@ -427,7 +427,7 @@ namespace Agilent.Analytical.FirmwareUpdate
                     ok = true;
 
                     status_prefix = Properties.MtdResource.P_start_FPGA;
-                    if (!Utilities.WriteToMTD(m_tcp, data, tag, m_mode == EumGCType.M5975T ? "dlInjB" : "dlInjF"))
+                    if (!Utilities.WriteToMTD(m_tcp, data, tag, m_mode == EumGCType.M5975T ? Utilities.DownloadType.MTDFPGA75T : Utilities.DownloadType.MTDFPGA7820))
                     {
                         ReportUpdateFailed();
                         return;
