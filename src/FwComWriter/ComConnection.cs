@@ -92,10 +92,9 @@ namespace FwComWriter
             int n2 = -1;
             try
             {
-                Int32 es = 0;
                 // Read waits until at least one byte arrives or ReadTimeout expires, so n1 is at
                 // least 1 when the newline check runs.
-                n1 = _serialport.Read(buf, es, i);  //the first massage from MTD
+                n1 = _serialport.Read(buf, 0, i);  //the first massage from MTD
                 //judge whether is the final character of a frame
                 //we set buf[] use '\n' for the frame end indicator
                 if (buf[n1 - 1] == 10)

@@ -110,7 +110,6 @@ namespace RenbeVan
         {
             try
             {
-                IPEndPoint ipep = new IPEndPoint(ipaddress, port);
                 s.BeginSend(buf, offset, size, SocketFlags.None, callback, state);
             }
             catch (Exception ie)
@@ -193,9 +192,7 @@ namespace RenbeVan
 
             try
             {
-                int offset = 0;
-
-                s.Receive(buf, offset, bufSize, SocketFlags.None);
+                s.Receive(buf, 0, bufSize, SocketFlags.None);
             }
             catch (Exception ie)
             {

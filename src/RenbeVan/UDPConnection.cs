@@ -38,11 +38,9 @@ namespace RenbeVan
 
 		public int UDPDataSend(byte[] buf)
 		{
-			int num = 0;
 			try
 			{
-				num = this.getUdpClient.Send(buf, buf.Length);
-				return num;
+				return getUdpClient.Send(buf, buf.Length);
 			}
 			catch (Exception ex)
 			{
@@ -53,12 +51,10 @@ namespace RenbeVan
 		public byte[] UDPDataReceive(int bufSize)
 		{
 			IPEndPoint remoteEP = new IPEndPoint(IPAddress.Parse(ipaddress), port);
-			byte[] array = new byte[bufSize];
 
 			try
 			{
-				array = getUdpClient.Receive(ref remoteEP);
-				return array;
+				return getUdpClient.Receive(ref remoteEP);
 			}
 			catch (Exception ex)
 			{

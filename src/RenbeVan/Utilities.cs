@@ -239,7 +239,6 @@ namespace RenbeVan
             string s = "";
             // A null bin throws here, before any connection is made.
             string strLength = bin.Length.ToString();
-            byte[] bin2 = bin;
 
             if (!BuildConnection(m_tcpconnection))
             {
@@ -339,7 +338,7 @@ namespace RenbeVan
             }
 
             UtilMessage(MtdResource.U_TransferData, UtilMessageType.MTD_Message);
-            m_tcpconnection.DataSend(bin2); 
+            m_tcpconnection.DataSend(bin); 
             System.Threading.Thread.Sleep(100);
 
             try
@@ -379,7 +378,7 @@ namespace RenbeVan
                         // and in long, so the integer division does not round small fractions down
                         // to zero. A length of 0 throws and is reported as a failed download.
                         int percent = (int)((85*current/length) + 10);
-                        UtilMessage((percent).ToString(), UtilMessageType.MTD_Downloaded);
+                        UtilMessage(percent.ToString(), UtilMessageType.MTD_Downloaded);
                     }
                 }
 
@@ -687,11 +686,9 @@ namespace RenbeVan
                 while (cnt < 10)
                 {
                     int length = tcpConnection.TcpDataReceive(buf, temp);
-                    string response = System.Text.Encoding.ASCII.GetString(buf, 0, length);
                     temp += length;
                     cnt++;
 
-                    string a = System.Text.Encoding.ASCII.GetString(buf);
                     if (CheckPackageEnd(buf, "ulFrit + checksum"))
                     {
                         break;

@@ -39,8 +39,7 @@ namespace Agilent.Analytical.FirmwareUpdate
         {
             if (traceEvent != null)
             {
-                string str2 = (String.IsNullOrEmpty(status_prefix) ? "" : status_prefix + ": ") + str;
-                traceEvent(str2);
+                traceEvent((String.IsNullOrEmpty(status_prefix) ? "" : status_prefix + ": ") + str);
                 // Only stored when a trace listener is attached, and EmitUpdateFailed appends it
                 // to the failure message.
                 last_util_message = str;
@@ -52,7 +51,7 @@ namespace Agilent.Analytical.FirmwareUpdate
             // Maps a step percentage 0..100 into the current section's band, e.g. band 25..50 with
             // a = 40 gives 25 + 25 * 0.40 = 35.
             double aa = current_prog_min + 
-                (current_prog_max-current_prog_min)*((double)a)/100.0;
+                (current_prog_max-current_prog_min)*a/100.0;
             if (progressEvent != null)
             {
                 progressEvent((int)aa);
@@ -140,9 +139,7 @@ namespace Agilent.Analytical.FirmwareUpdate
 
         private bool SendCommand(string cmd)
         {
-            string cmd2 = "00XX" + cmd + "\n";
-
-            byte[] bytes = Encoding.Default.GetBytes(cmd2);
+            byte[] bytes = Encoding.Default.GetBytes("00XX" + cmd + "\n");
             if (port.Alive)
             {
                 port.DataSend(bytes);

@@ -131,11 +131,7 @@ namespace Agilent.Analytical.FirmwareUpdate
 			if (base.InvokeRequired)
 			{
 				SetStatusXDelegate method = SetStatusX;
-				object[] array = new object[1];
-				int num = 0;
-				string s = str;
-				array[num] = s;
-				Invoke(method, array);
+				Invoke(method, str);
 			}
 			else
 			{
@@ -148,11 +144,7 @@ namespace Agilent.Analytical.FirmwareUpdate
 			if (base.InvokeRequired)
 			{
 				SetProgressXDelegate method = SetProgressX;
-				object[] array = new object[1];
-				int num = 0;
-				int num2 = progressPercent;
-				array[num] = num2;
-				Invoke(method, array);
+				Invoke(method, progressPercent);
 			}
 			else
 			{

@@ -169,7 +169,6 @@ namespace Agilent.Analytical.FirmwareUpdate
 
         public Agilent.Analytical.FirmwareReleaseMTD.FirmwareReleaseMTD LoadRelease(string filePath)
         {
-            FileInfo fileInfo = new FileInfo(filePath);
             BinaryFormatter bf = new BinaryFormatter();
             bf.Binder = new ReleaseBinder();
             // The stream opens outside the try, so a missing or locked file throws to the caller

@@ -423,17 +423,10 @@ namespace Agilent.Analytical.FirmwareUpdate
         {
             // Release notes are shown before anything is locked. Declining them, or an unreadable
             // package, leaves the panel as it was.
-            bool bContinue = false;
             FirmwareReleaseMTD mtdRelease = FirmwareFile as FirmwareReleaseMTD;
 
             //Loading Nodes information.
-            if (UserAcceptsReleaseNotes(args.FilePath) == true) 
-            {
-                bContinue = true;
-            }
-
-
-            if (bContinue && mtdRelease != null)
+            if (UserAcceptsReleaseNotes(args.FilePath) && mtdRelease != null)
             {
                 // Locks, resets progress and copies isForceAll before the worker starts. The
                 // worker reads isForceAll on its own thread, and no progress event can arrive

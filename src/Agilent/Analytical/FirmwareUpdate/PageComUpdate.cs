@@ -236,7 +236,7 @@ namespace Agilent.Analytical.FirmwareUpdate
             }
             catch (Exception ex)
             {
-                SetGeneralLabel("Connection error!: " + @ex.Message + "\n");
+                SetGeneralLabel("Connection error!: " + ex.Message + "\n");
                 return false;
             }
         }
@@ -309,7 +309,7 @@ namespace Agilent.Analytical.FirmwareUpdate
             }
             catch (Exception ex)
             {
-                SetGeneralLabel("Connection error!: " + @ex.Message + "\n");
+                SetGeneralLabel("Connection error!: " + ex.Message + "\n");
                 return false;
             }
         }
@@ -332,13 +332,7 @@ namespace Agilent.Analytical.FirmwareUpdate
 
         private void BeginUpdate(object sender, FirmwareUpdateRequestEventArgs args)
         {
-            bool bStart = false;
             if (UserAcceptsReleaseNotes(args.FilePath))
-            {
-                bStart = true;
-            }
-
-            if (bStart)
             {
                 LockAll();
                 this.lblGeneralStatus.Text = MtdResource.M_Updating;
@@ -383,7 +377,6 @@ namespace Agilent.Analytical.FirmwareUpdate
 
         public Agilent.Analytical.FirmwareReleaseMTD.FirmwareReleaseMTD LoadRelease(string filePath)
         {
-            FileInfo fileInfo = new FileInfo(filePath);
             FileStream fileStream = new FileStream(filePath, FileMode.Open);
             BinaryFormatter objStream = new BinaryFormatter();
             objStream.Binder = new FirmwareReleaseMTD.ReleaseBinder();

@@ -40,7 +40,7 @@ namespace Agilent.Analytical.FirmwareUpdate
             {
                 // The parsed address is not kept. Parse only checks that the box holds a valid IP,
                 // and a FormatException leaves FirmwareFile null.
-                IPAddress address = IPAddress.Parse(tbxIP.Text.TrimEnd());
+                IPAddress.Parse(tbxIP.Text.TrimEnd());
                 FirmwareFile = new FirmwareReleaseMTD(tbxIP.Text, 9101);
                 FirmwareFile.checkGCType = false;   // MTD should not consider this condition.
             }
@@ -250,15 +250,7 @@ namespace Agilent.Analytical.FirmwareUpdate
         {
 
             // 사용자가 진행을 결정하면,
-            bool releaseNotesAccepted = false;
-            FirmwareReleaseMTD device = FirmwareFile;
-
             if (UserAcceptsReleaseNotes(args.FilePath))
-            {
-                releaseNotesAccepted = true;
-            }
-
-            if (releaseNotesAccepted)
             {
                 // From here until UpdateCompleted fires, the page stays locked. Declining the
                 // notes leaves everything unchanged.
@@ -268,8 +260,8 @@ namespace Agilent.Analytical.FirmwareUpdate
                 _mtd.SetProgressX(0);
                 // isForceAll is copied before BeginUpdate is called, so the update that starts
                 // uses the user's choice.
-                device.isForceAll = _mtd.isForceAll;
-                device.BeginUpdate(args.FilePath);
+                FirmwareFile.isForceAll = _mtd.isForceAll;
+                FirmwareFile.BeginUpdate(args.FilePath);
             }
         }
 
