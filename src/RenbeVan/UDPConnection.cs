@@ -18,15 +18,15 @@ namespace RenbeVan
 
 		private int receiveTimeout = 30;
 
-		public UDPConnection(string Add, int portnum)
+		public UDPConnection(string address, int portnum)
 		{
 			try
 			{
 				// Parsing first makes a malformed address or a port outside 0 to 65535 throw
 				// before any socket is created; host names are not accepted.
-				IPEndPoint iPEndPoint = new IPEndPoint(IPAddress.Parse(Add), portnum);
+				IPEndPoint iPEndPoint = new IPEndPoint(IPAddress.Parse(address), portnum);
 				port = portnum;
-				ipaddress = Add;
+				ipaddress = address;
 				// Connects the client to this endpoint, which lets Send omit a destination.
 				udpclient = new UdpClient(ipaddress, port);
 			}

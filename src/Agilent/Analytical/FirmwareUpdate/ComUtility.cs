@@ -17,7 +17,7 @@ namespace Agilent.Analytical.FirmwareUpdate
 
         public delegate void TraceEventHandler(string msg);
         public event TraceEventHandler traceEvent;
-        public delegate void ProgressEventHandler(int a);
+        public delegate void ProgressEventHandler(int progress);
         public event ProgressEventHandler progressEvent;
         public delegate void UpdateCompletedEventHandler(bool yn);
         public event UpdateCompletedEventHandler updateCompletedEvent;
@@ -46,15 +46,15 @@ namespace Agilent.Analytical.FirmwareUpdate
             }
         }
 
-        public void EmitProgressEvent(int a)
+        public void EmitProgressEvent(int progress)
         {
             // Maps a step percentage 0..100 into the current section's band, e.g. band 25..50 with
-            // a = 40 gives 25 + 25 * 0.40 = 35.
-            double aa = current_prog_min + 
-                (current_prog_max-current_prog_min)*a/100.0;
+            // progress = 40 gives 25 + 25 * 0.40 = 35.
+            double scale = current_prog_min + 
+                (current_prog_max-current_prog_min)*progress/100.0;
             if (progressEvent != null)
             {
-                progressEvent((int)aa);
+                progressEvent((int)scale);
             }
         }
 
@@ -95,8 +95,8 @@ namespace Agilent.Analytical.FirmwareUpdate
                     if (!FlashReset()) return false;
                     // Step progress stays between 0 and 95 while records are sent, e.g. 800
                     // records at i = 399 gives 399 * 95 / 800 = 47.
-                    int a = (i * 95) / strarray.Length;
-                    EmitProgressEvent(a);
+                    int progress = (i * 95) / strarray.Length;
+                    EmitProgressEvent(progress);
                 }
 
                 System.Threading.Thread.Sleep(20);
@@ -184,7 +184,7 @@ namespace Agilent.Analytical.FirmwareUpdate
             return true;
         }
 
-        private bool ValidateResponse(string p, bool hascode)
+        private bool ValidateResponse(string command, bool hascode)
         {
             int len = port.ComDataReceive(readbuf);
 
@@ -205,7 +205,7 @@ namespace Agilent.Analytical.FirmwareUpdate
 
             // The unit echoes the command with its "00XX" prefix turned into "XX00"; a reply of
             // separators alone has no echo.
-            if (resparray.Length < 1 || !resparray[0].Equals("XX00" + p))
+            if (resparray.Length < 1 || !resparray[0].Equals("XX00" + command))
             {
                 EmitTraceEvent("Unknown!");
                 return false;
@@ -346,7 +346,7 @@ namespace Agilent.Analytical.FirmwareUpdate
         {
             // Stays false when every section is skipped for an empty tag or a matching version,
             // and the run then ends as not completed.
-            bool notdone = false;
+            bool attempted = false;
 
             // Sections run in a fixed order, each with its own progress band: 0..25, 25..50,
             // 50..75 and 75..95.
@@ -366,7 +366,7 @@ namespace Agilent.Analytical.FirmwareUpdate
                 // even when they match.
                 if (tag != device.uiVersion || isForceAll)
                 {
-                    notdone = true;
+                    attempted = true;
 
                     strarr = UnpackSrec(fwf.UIBin);
                     status_prefix = MtdResource.P_start_UI;
@@ -380,7 +380,7 @@ namespace Agilent.Analytical.FirmwareUpdate
                 }
             }
 
-            //--------Firm-------
+            //--------Resource-------
             current_prog_min = 25;
             current_prog_max = 50;
             
@@ -389,7 +389,7 @@ namespace Agilent.Analytical.FirmwareUpdate
             {
                 if (tag != device.ResourceVersion || isForceAll)
                 {
-                    notdone = true;
+                    attempted = true;
 
                     strarr = UnpackSrec(fwf.ResourceBin);
                     status_prefix = MtdResource.P_start_Resource;
@@ -410,7 +410,7 @@ namespace Agilent.Analytical.FirmwareUpdate
             {
                 if (tag != device.logicVersion || isForceAll)
                 {
-                    notdone = true;
+                    attempted = true;
 
                     strarr = UnpackSrec(fwf.LogicBin);
                     status_prefix = MtdResource.P_start_Logic;
@@ -431,7 +431,7 @@ namespace Agilent.Analytical.FirmwareUpdate
             {
                 if (tag != device.fpgaVersion || isForceAll)
                 {
-                    notdone = true;
+                    attempted = true;
 
                     strarr = UnpackSrec(fwf.HardwareBin);
                     status_prefix = MtdResource.P_start_FPGA;
@@ -444,7 +444,7 @@ namespace Agilent.Analytical.FirmwareUpdate
             }
             // Cleared so the final messages carry no section prefix.
             status_prefix = "";
-            if (!notdone)
+            if (!attempted)
             {
                 //no firmware update was selected!
                 EmitCompletedEvent(false);

@@ -10,7 +10,7 @@ namespace Agilent.Analytical.FirmwareUpdate
 	{
 		public delegate void SetStatusXDelegate(string str);
 
-		public delegate void SetProgressXDelegate(int str);
+		public delegate void SetProgressXDelegate(int progressPercent);
 
 		private CheckBox cbxForceAll;
 

@@ -256,7 +256,7 @@ namespace Agilent.Analytical.FirmwareUpdate
         //Split content to a List.
         private List<String> UnPack_dlVers(byte[] p_dlVers)
         {
-            byte[] TempIndividualDownload;
+            byte[] line;
             List<String> splitedList = new List<String>();
 
             int last = 0;
@@ -267,10 +267,10 @@ namespace Agilent.Analytical.FirmwareUpdate
             {
                 if (p_dlVers[i] == 0x0A) //Test 0x0A
                 {
-                    TempIndividualDownload = new byte[i - last + 1];
-                    Array.Copy(p_dlVers, last, TempIndividualDownload, 0, i - last + 1);
+                    line = new byte[i - last + 1];
+                    Array.Copy(p_dlVers, last, line, 0, i - last + 1);
                     last = last + (i - last + 1);
-                    splitedList.Add(Utilities.ASC2String(TempIndividualDownload, 0, TempIndividualDownload.Length - 1));
+                    splitedList.Add(Utilities.ASC2String(line, 0, line.Length - 1));
                 }
                 if (p_dlVers[i] == 0) //Terminated
                 {

@@ -220,14 +220,14 @@ namespace Agilent.Analytical.FirmwareUpdate
             base.Connect();
 
             //Determines whether is connected to a valid device.
-            FirmwareReleaseMTD logicDevice = FirmwareFile as FirmwareReleaseMTD;
+            FirmwareReleaseMTD mtdRelease = FirmwareFile as FirmwareReleaseMTD;
             // Only an MTD release counts as a valid device; any other release type is disconnected
             // and reported as invalid.
-            if (logicDevice != null)
+            if (mtdRelease != null)
             {
                 // An instrument that answers but lacks the module still returns true; only the
                 // status text tells the user.
-                if (logicDevice.MTDnotInstalled == true)
+                if (mtdRelease.MTDnotInstalled == true)
                 {
                     //Connected, module not installed
                     this.StatusLabel = Properties.MtdResource.M_MTDNotInstalled;
@@ -268,18 +268,18 @@ namespace Agilent.Analytical.FirmwareUpdate
             // which leaves nothing to update.
             List<FirmwareComponentItem> components = new List<FirmwareComponentItem>();
 
-            UpdateableMTDDevice logicDevice = device as UpdateableMTDDevice;
+            UpdateableMTDDevice mtdDevice = device as UpdateableMTDDevice;
 
             //Create primary component item display.
-            if (logicDevice != null && !string.IsNullOrEmpty(logicDevice.logicVersion))
+            if (mtdDevice != null && !string.IsNullOrEmpty(mtdDevice.logicVersion))
             {
                 // One item stands for the whole module; all four parts are flashed from the
                 // package chosen on it.
                 _mtd = new FirmwareComponentItemForMTD();
                 _mtd.AcceptableFileTypes = "*.bin";
                 _mtd.Image = Properties.MtdResource.MTD_main;
-                _mtd.ComponentName = logicDevice.Type;
-                _mtd.CurrentVersion = logicDevice.logicVersion;
+                _mtd.ComponentName = mtdDevice.Type;
+                _mtd.CurrentVersion = mtdDevice.logicVersion;
                 // BeginUpdate is reached only from this item, so the status and progress handlers
                 // can rely on _mtd being set.
                 _mtd.BeginUpdateX += new FirmwareComponentItem.BeginUpdateEventHandler(BeginUpdate);
@@ -307,18 +307,18 @@ namespace Agilent.Analytical.FirmwareUpdate
                 return;
             }
 
-            FirmwareReleaseMTD logicDevice = FirmwareFile as FirmwareReleaseMTD;
-            if (logicDevice != null)
+            FirmwareReleaseMTD mtdRelease = FirmwareFile as FirmwareReleaseMTD;
+            if (mtdRelease != null)
             {
                 // Paired with the removals in On_Disconnected; a connect without a matching
                 // disconnect would add a second copy of each handler.
-                logicDevice.ProgressChanged += new FirmwareRelease.ProgressChangedEventHandler(relLogic_ProgressChanged);
-                logicDevice.StatusChanged += new FirmwareRelease.StatusChangedEventHandler(relLogic_StatusChanged);
-                logicDevice.UpdateCompleted += new FirmwareRelease.UpdateCompletedEventHandler(relLogic_UpdateCompleted);
-                this.SetVersionInfo(logicDevice.ConnectedDevice);
+                mtdRelease.ProgressChanged += new FirmwareRelease.ProgressChangedEventHandler(relLogic_ProgressChanged);
+                mtdRelease.StatusChanged += new FirmwareRelease.StatusChangedEventHandler(relLogic_StatusChanged);
+                mtdRelease.UpdateCompleted += new FirmwareRelease.UpdateCompletedEventHandler(relLogic_UpdateCompleted);
+                this.SetVersionInfo(mtdRelease.ConnectedDevice);
 
                 //Connected success.
-                switch (logicDevice.Mode)
+                switch (mtdRelease.Mode)
                 {
                     case EumGCType.M5975T:
                         this.StatusLabel = Properties.MtdResource.M_ConnectSuccessful + " (5975T)";
@@ -344,12 +344,12 @@ namespace Agilent.Analytical.FirmwareUpdate
 
         private void On_Disconnected(object sender, EventArgs e)
         {
-            FirmwareReleaseMTD logicDevice = FirmwareFile as FirmwareReleaseMTD;
-            if (logicDevice != null)
+            FirmwareReleaseMTD mtdRelease = FirmwareFile as FirmwareReleaseMTD;
+            if (mtdRelease != null)
             {
-                logicDevice.ProgressChanged -= new FirmwareRelease.ProgressChangedEventHandler(relLogic_ProgressChanged);
-                logicDevice.StatusChanged -= new FirmwareRelease.StatusChangedEventHandler(relLogic_StatusChanged);
-                logicDevice.UpdateCompleted -= new FirmwareRelease.UpdateCompletedEventHandler(relLogic_UpdateCompleted);
+                mtdRelease.ProgressChanged -= new FirmwareRelease.ProgressChangedEventHandler(relLogic_ProgressChanged);
+                mtdRelease.StatusChanged -= new FirmwareRelease.StatusChangedEventHandler(relLogic_StatusChanged);
+                mtdRelease.UpdateCompleted -= new FirmwareRelease.UpdateCompletedEventHandler(relLogic_UpdateCompleted);
             }
 
             // _mtd stays null if version info never produced an item.

@@ -163,14 +163,14 @@ namespace Agilent.Analytical.FirmwareUpdate
         /// <summary>
         /// triggered to dispaly the update process
         /// </summary>
-        private void Utility_progressEvent(int a)
+        private void Utility_progressEvent(int progress)
         {
             if (this.InvokeRequired)
             {
-                this.Invoke(new ComUtility.ProgressEventHandler(Utility_progressEvent), new Object[] { a });
+                this.Invoke(new ComUtility.ProgressEventHandler(Utility_progressEvent), new Object[] { progress });
                 return;
             }
-            _mtd.SetProgressX(a);
+            _mtd.SetProgressX(progress);
         }
 
         /// <summary>
@@ -378,11 +378,11 @@ namespace Agilent.Analytical.FirmwareUpdate
         public Agilent.Analytical.FirmwareReleaseMTD.FirmwareReleaseMTD LoadRelease(string filePath)
         {
             FileStream fileStream = new FileStream(filePath, FileMode.Open);
-            BinaryFormatter objStream = new BinaryFormatter();
-            objStream.Binder = new FirmwareReleaseMTD.ReleaseBinder();
+            BinaryFormatter formatter = new BinaryFormatter();
+            formatter.Binder = new FirmwareReleaseMTD.ReleaseBinder();
             try
             {
-                object obj = objStream.Deserialize(fileStream);
+                object obj = formatter.Deserialize(fileStream);
                 new_release = (Agilent.Analytical.FirmwareReleaseMTD.FirmwareReleaseMTD)obj;
 
                 return this.new_release;
