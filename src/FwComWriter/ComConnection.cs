@@ -94,7 +94,7 @@ namespace FwComWriter
             {
                 // Read waits until at least one byte arrives or ReadTimeout expires, so n1 is at
                 // least 1 when the newline check runs.
-                n1 = _serialport.Read(buf, 0, length);  //the first massage from MTD
+                n1 = _serialport.Read(buf, 0, length);  //the first message from MTD
                 //judge whether is the final character of a frame
                 //we set buf[] use '\n' for the frame end indicator
                 if (buf[n1 - 1] == 10)
@@ -104,7 +104,7 @@ namespace FwComWriter
                 Thread.Sleep(200);
                 // Fills the rest of buf after the first n1 bytes. A timeout here goes to the
                 // catch, which still returns the n1 bytes already read.
-                n2 = _serialport.Read(buf, n1, length - n1);      //the second massage from MTD
+                n2 = _serialport.Read(buf, n1, length - n1);      //the second message from MTD
                 if (n2 > 0)
                     return (n1 + n2);
                 else

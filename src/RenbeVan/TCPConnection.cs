@@ -182,7 +182,7 @@ namespace RenbeVan
         }
 
         /// <summary>
-        /// Receive a speccific length of data.
+        /// Receive a specific length of data.
         /// </summary>
         /// <param name="bufSize">Length of Data</param>
         /// <returns></returns>
@@ -202,7 +202,7 @@ namespace RenbeVan
         }
 
         /// <summary>
-        /// Recive a fixed length form buf from server.
+        /// Receive from the server into buf, up to its length.
         /// </summary>
         /// <param name="buf"></param>
         /// <returns></returns>

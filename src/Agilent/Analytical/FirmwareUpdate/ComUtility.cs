@@ -264,7 +264,7 @@ namespace Agilent.Analytical.FirmwareUpdate
                 return null;
             }
             // This 1 s timeout stays in force after the call until something sets it again.
-            port.Timeout = 1000;// time out change to avoid wating for reply from Firmware Version 0.23
+            port.Timeout = 1000;// time out change to avoid waiting for reply from Firmware Version 0.23
             int len = port.ComDataReceive(readbuf);
 
             if (len < 1)
@@ -288,7 +288,7 @@ namespace Agilent.Analytical.FirmwareUpdate
             {
                 return null;
             }
-            port.Timeout = 1000;// time out change to avoid wating for reply from Firmware Version 0.23
+            port.Timeout = 1000;// time out change to avoid waiting for reply from Firmware Version 0.23
             int len = port.ComDataReceive(readbuf);
 
             if (len < 1)

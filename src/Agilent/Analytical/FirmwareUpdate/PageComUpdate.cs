@@ -73,7 +73,7 @@ namespace Agilent.Analytical.FirmwareUpdate
         }
 
         /// <summary>
-        /// tings when connect to com
+        /// things done when connected to the COM port
         /// </summary>
         private void On_Connected(object sender, EventArgs e)
         {
@@ -161,7 +161,7 @@ namespace Agilent.Analytical.FirmwareUpdate
         }
 
         /// <summary>
-        /// triggered to dispaly the update process
+        /// triggered to display the update process
         /// </summary>
         private void Utility_progressEvent(int progress)
         {
